@@ -22,7 +22,7 @@ namespace Torretra.SAPIntegration.WebServices
 
         internal static string XMLSchemaNs
         {
-            get { return "http://schemas.xmlsoap.org/soap/encoding/"; }
+            get { return "http://www.w3.org/2001/XMLSchema"; }
         }
 
         internal static string XMLSchemaInstanceNs

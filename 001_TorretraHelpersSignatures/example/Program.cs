@@ -1,0 +1,27 @@
+using System;
+
+namespace Torretra.Helpers.Signatures.Example
+{
+    /// <summary>
+    /// Signs the text given on the command line and prints the four result fields, or the error.
+    /// </summary>
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            Interfaces.IBaseSignaturesObject signer = new SignaturesProvider(1).GetSignatureOblect();
+
+            if (!signer.CreateSignature(string.Join(" ", args)))
+            {
+                Console.Error.WriteLine("Error: " + signer.Error);
+                return 1;
+            }
+
+            Console.WriteLine("Signature:  " + signer.Signature);
+            Console.WriteLine("PrintChars: " + signer.PrintChars);
+            Console.WriteLine("PrintText:  " + signer.PrintText);
+            Console.WriteLine("KeyVersion: " + signer.KeyVersion);
+            return 0;
+        }
+    }
+}
