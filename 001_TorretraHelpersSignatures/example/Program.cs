@@ -9,6 +9,12 @@ namespace Torretra.Helpers.Signatures.Example
     {
         static int Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Usage: Torretra.Helpers.Signatures.Example.exe <text to sign>");
+                return 2;
+            }
+
             Interfaces.IBaseSignaturesObject signer = new SignaturesProvider(1).GetSignatureOblect();
 
             if (!signer.CreateSignature(string.Join(" ", args)))
