@@ -39,21 +39,9 @@ namespace Torretra.SAPIntegration.WebServices
         internal static bool IsSoap(string contentType)
         {
             // The SOAP 1.1 and 1.2 types, whatever their parameters and case.
-            string type = GetBase(contentType);
+            string type = contentType == null ? null : contentType.Split(';')[0].Trim();
             return string.Equals(type, "text/xml", StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(type, "application/soap+xml", StringComparison.OrdinalIgnoreCase);
-        }
-
-        //******************************************************************
-        private static string GetBase(string contentType)
-        {
-            if (contentType == null)
-            {
-                return null;
-            }
-
-            int index = contentType.IndexOf(';');
-            return (index < 0 ? contentType : contentType.Substring(0, index)).Trim();
         }
 
         //******************************************************************
