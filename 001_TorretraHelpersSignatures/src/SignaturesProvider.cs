@@ -103,9 +103,8 @@ namespace Torretra.Helpers.Signatures
                 //Create Buffer
                 WNLegalPT_OUT Result = new WNLegalPT_OUT();
 
-                // A negative return from both attempts does not set an error or make this return
-                // false. Only a thrown exception (missing DLL, bad entry point, marshalling
-                // failure) is reported.
+                // A negative return from both attempts, like a thrown exception (missing DLL, bad
+                // entry point, marshalling failure), sets the error and makes this return false.
                 try
                 {
                     //Sign with library - first attempt
@@ -114,6 +113,12 @@ namespace Torretra.Helpers.Signatures
                     //Sign with library - second attempt
                     if (Retorno < 0)
                         Retorno = SignMsgLib(strintoToSign, ref Result);
+
+                    if (Retorno < 0)
+                    {
+                        error = "The signing library failed with code " + Retorno + ".";
+                        return false;
+                    }
 
                     #region Convert result
 

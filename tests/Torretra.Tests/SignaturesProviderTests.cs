@@ -34,6 +34,15 @@ namespace Torretra.Tests
         }
 
         [Fact]
+        public void AFailureOfTheLibraryIsReported()
+        {
+            IBaseSignaturesObject signer = new SignaturesProvider(1).GetSignatureOblect();
+            Assert.False(signer.CreateSignature(string.Empty));
+            Assert.NotEmpty(signer.Error);
+            Assert.Empty(signer.Signature);
+        }
+
+        [Fact]
         public void OnlyTypeOneHasASigner()
         {
             Assert.Null(new SignaturesProvider(2).GetSignatureOblect());
