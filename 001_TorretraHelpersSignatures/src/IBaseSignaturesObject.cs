@@ -6,7 +6,7 @@ namespace Torretra.Helpers.Signatures.Interfaces
     /// </summary>
     public interface IBaseSignaturesObject
     {
-        bool CreateSignature(string strintoToSign);
+        bool CreateSignature(string stringToSign);
 
         string Signature { get; }
 

@@ -30,18 +30,18 @@ namespace Torretra.Helpers.Signatures
         /// </summary>
         public Interfaces.IBaseSignaturesObject GetSignatureOblect()
         {
-            Interfaces.IBaseSignaturesObject signatureOb = null;
+            Interfaces.IBaseSignaturesObject signatureObject = null;
 
             // Only type 1 is recognized. Any other value, including the default 0, makes this
             // return null.
             switch (SignatureType)
             {
                 case 1:
-                    signatureOb = new CSignaturePortugal();
+                    signatureObject = new CSignaturePortugal();
                     break;
             }
 
-            return signatureOb;
+            return signatureObject;
 
         }
 
@@ -73,7 +73,7 @@ namespace Torretra.Helpers.Signatures
                 [MarshalAs(UnmanagedType.ByValArray, SizeConst = 172)]
                 public byte[] Signature;
                 [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
-                public string sPrintChars;
+                public string PrintChars;
                 [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
                 public string PrintText;
                 [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
@@ -90,13 +90,13 @@ namespace Torretra.Helpers.Signatures
             /// </summary>
             [DllImport("WNLegalPT.dll", EntryPoint="WNLegalPTSignMsg", CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.Ansi)]
             [return: MarshalAs(UnmanagedType.I4)]
-            private static extern int SignMsgLib([MarshalAs(UnmanagedType.LPStr)] string strintoToSign, ref WNLegalPT_OUT Result);
+            private static extern int SignMsgLib([MarshalAs(UnmanagedType.LPStr)] string stringToSign, ref WNLegalPT_OUT Result);
 
             #endregion
 
             #region Public Methods
 
-            public bool CreateSignature(string strintoToSign)
+            public bool CreateSignature(string stringToSign)
             {
                 bool retValue = true;
                 
@@ -108,11 +108,11 @@ namespace Torretra.Helpers.Signatures
                 try
                 {
                     //Sign with library - first attempt
-                    long Retorno = SignMsgLib(strintoToSign, ref Result);
+                    long Retorno = SignMsgLib(stringToSign, ref Result);
 
                     //Sign with library - second attempt
                     if (Retorno < 0)
-                        Retorno = SignMsgLib(strintoToSign, ref Result);
+                        Retorno = SignMsgLib(stringToSign, ref Result);
 
                     if (Retorno < 0)
                     {
@@ -123,11 +123,10 @@ namespace Torretra.Helpers.Signatures
                     #region Convert result
 
                     //Convert the signature to a ASCII string
-                    ASCIIEncoding er = new ASCIIEncoding();
                     // The whole 172-byte buffer is decoded, so any unused trailing bytes come
                     // through as NUL characters in the string. Non-ASCII bytes become '?'.
-                    signature = er.GetString(Result.Signature);
-                    printChars = Result.sPrintChars;
+                    signature = new ASCIIEncoding().GetString(Result.Signature);
+                    printChars = Result.PrintChars;
                     printText = Result.PrintText;
                     keyVersion = Result.KeyVersion;
 
