@@ -64,16 +64,16 @@ namespace Torretra.SAPIntegration.WebServices
             /// blocked on the stream is not interrupted. Past the deadline these throw
             /// InvalidOperationException("WebTimeout").
             /// </summary>
-            private long readerTimedout;
+            private long readerDeadline;
 
             internal SoapEnvelopeReader(TextReader input, long timeout) : base(input)
             {
-                this.readerTimedout = timeout;
+                this.readerDeadline = timeout;
             }
 
             internal SoapEnvelopeReader(Stream input, long timeout) : base(input)
             {
-                this.readerTimedout = timeout;
+                this.readerDeadline = timeout;
             }
 
             public override bool Read()
@@ -102,7 +102,7 @@ namespace Torretra.SAPIntegration.WebServices
 
             private void CheckTimeout()
             {
-                if (DateTime.UtcNow.Ticks > this.readerTimedout)
+                if (DateTime.UtcNow.Ticks > this.readerDeadline)
                 {
                     throw new InvalidOperationException("WebTimeout");
                 }
@@ -440,14 +440,14 @@ namespace Torretra.SAPIntegration.WebServices
             Encoding encoding = ContentType.GetEncoding(request.ContentType);
             int bufferSize = this.GetBufferSize(request.ContentLength);
 
-            int num = WebServicesSection.Current.SoapEnvelopeProcessing.ReadTimeout;
-            // ReadTimeout is in seconds, and one second is 10,000,000 ticks. A negative setting
-            // counts as 0, which puts the deadline at the current time.
-            long num2 = (num < 0) ? 0L : (((long)num) * 10000000L);
+            int readTimeout = WebServicesSection.Current.SoapEnvelopeProcessing.ReadTimeout;
+            // ReadTimeout is in seconds. A negative setting counts as 0, which puts the deadline
+            // at the current time.
+            long readTimeoutTicks = (readTimeout < 0) ? 0L : (readTimeout * TimeSpan.TicksPerSecond);
             long utcNow = DateTime.UtcNow.Ticks;
             // Guards against overflow. If now plus the window would pass long.MaxValue, the
             // deadline becomes long.MaxValue, which turns the deadline check off entirely.
-            long timeout = (0x7fffffffffffffffL - num2) <= utcNow ? 0x7fffffffffffffffL : (utcNow + num2);
+            long timeout = (long.MaxValue - readTimeoutTicks) <= utcNow ? long.MaxValue : (utcNow + readTimeoutTicks);
 
             return this.GetXmlReader(stream, encoding, bufferSize, timeout);
         }
